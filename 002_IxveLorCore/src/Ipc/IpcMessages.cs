@@ -2,6 +2,39 @@ using System.Text.Json.Serialization;
 
 namespace IxveLor.Core.Ipc
 {
+    public sealed class IpcRequest
+    {
+        [JsonPropertyName("action")] public string Action { get; set; } = "";
+        [JsonPropertyName("args")] public System.Collections.Generic.Dictionary<string, string>? Args { get; set; }
+    }
+
+    public sealed class QuarantineItem
+    {
+        [JsonPropertyName("id")] public string Id { get; set; } = "";
+        [JsonPropertyName("path")] public string Path { get; set; } = "";
+        [JsonPropertyName("threat")] public string Threat { get; set; } = "";
+        [JsonPropertyName("date")] public string Date { get; set; } = "";
+        [JsonPropertyName("sha256")] public string? Sha256 { get; set; }
+        [JsonPropertyName("size")] public long Size { get; set; }
+    }
+
+    public sealed class EventItem
+    {
+        [JsonPropertyName("type")] public string Type { get; set; } = "";
+        [JsonPropertyName("severity")] public string Severity { get; set; } = "";
+        [JsonPropertyName("message")] public string Message { get; set; } = "";
+        [JsonPropertyName("path")] public string? Path { get; set; }
+        [JsonPropertyName("at")] public string At { get; set; } = "";
+    }
+
+    public sealed class DetectionItem
+    {
+        [JsonPropertyName("path")] public string Path { get; set; } = "";
+        [JsonPropertyName("threat")] public string Threat { get; set; } = "";
+        [JsonPropertyName("reason")] public string Reason { get; set; } = "";
+        [JsonPropertyName("date")] public string Date { get; set; } = "";
+    }
+
     public sealed class IpcResponse
     {
         [JsonPropertyName("ok")] public bool Ok { get; set; }

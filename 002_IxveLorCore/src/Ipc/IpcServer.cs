@@ -40,6 +40,10 @@ namespace IxveLor.Core.Ipc
 
         private static NamedPipeServerStream CreateSecuredPipe()
         {
+            // Fuori da Windows le ACL delle pipe non esistono: stessa pipe, senza ACL.
+            if (!OperatingSystem.IsWindows())
+                return new NamedPipeServerStream(IpcConstants.PipeName, PipeDirection.InOut,
+                    NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
             var security = new PipeSecurity();
             var authenticatedUsers = new System.Security.Principal.SecurityIdentifier(
                 System.Security.Principal.WellKnownSidType.AuthenticatedUserSid, null);
