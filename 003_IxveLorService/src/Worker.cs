@@ -842,12 +842,13 @@ public sealed class Worker : BackgroundService
     }
 
     // Il messaggio conserva il nome (e, se presente, la causa): lo si riporta fedelmente nella lista.
-    private static string ExtractThreat(string message)
+    internal static string ExtractThreat(string message)
     {
         var i = message.IndexOf(": ", StringComparison.Ordinal);
         if (i < 0) return message;
         var rest = message[(i + 2)..];
-        var dot = rest.IndexOf('.', StringComparison.Ordinal);
+        // I nomi delle firme contengono punti (es. "Win.Test.Eicar"): la causa segue ". ".
+        var dot = rest.IndexOf(". ", StringComparison.Ordinal);
         return (dot > 0 ? rest[..dot] : rest).Trim();
     }
 
