@@ -33,6 +33,8 @@ public sealed class ClamdFixture : IAsyncLifetime
 public sealed class ScanningTests(ClamdFixture fx) : IClassFixture<ClamdFixture>
 {
     private const string StubThreat = "Eicar.Test.Stub.UNOFFICIAL";
+    private static readonly string Db = Path.Combine(
+        Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "BrideMex", "Shield", "clamav", "db");
 
     [Fact]
     public async Task ScanPaths_FindsAndQuarantinesTheTestFile()
@@ -159,13 +161,11 @@ public sealed class ScanningTests(ClamdFixture fx) : IClassFixture<ClamdFixture>
     [Fact]
     public async Task Clamd_StopEndsIt_WithoutDatabaseItFailsWithClamdsWords_ThenStartsAgain()
     {
-        var db = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            "BrideMex", "Shield", "clamav", "db");
         fx.Clamd.Stop();
         Assert.False(await fx.Clam.PingAsync());
 
         var failing = new ClamdManager();
-        Directory.Move(db, db + ".bak");
+        Directory.Move(Db, Db + ".bak");
         try
         {
             Assert.False(await failing.EnsureRunningAsync(CancellationToken.None));
@@ -173,8 +173,8 @@ public sealed class ScanningTests(ClamdFixture fx) : IClassFixture<ClamdFixture>
         }
         finally
         {
-            if (Directory.Exists(db)) Directory.Delete(db, true);
-            Directory.Move(db + ".bak", db);
+            if (Directory.Exists(Db)) Directory.Delete(Db, true);
+            Directory.Move(Db + ".bak", Db);
         }
 
         Assert.True(await fx.Clamd.EnsureRunningAsync(CancellationToken.None), fx.Clamd.LastError);
@@ -185,8 +185,7 @@ public sealed class ScanningTests(ClamdFixture fx) : IClassFixture<ClamdFixture>
     public void SignatureVersion_FromTheDailyHeader_ElseTheNewestDatabaseTime()
     {
         Assert.Matches(@"^\d{12}$", fx.Clamd.ReadSignatureVersion());
-        var daily = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
-            "BrideMex", "Shield", "clamav", "db", "daily.cld");
+        var daily = Path.Combine(Db, "daily.cld");
         File.WriteAllText(daily, "ClamAV-VDB:14 Dec 2026 07-21 +0000:27789:2061000:90:X:X:cl:0".PadRight(512));
         try { Assert.Equal("27789", fx.Clamd.ReadSignatureVersion()); }
         finally { File.Delete(daily); }
