@@ -131,6 +131,14 @@ public sealed class ScanningTests(ClamdFixture fx) : IClassFixture<ClamdFixture>
     }
 
     [Fact]
+    public async Task ClamdErrorReply_IsNoCleanVerdict()
+    {
+        await fx.Clam.PingAsync();
+        var missing = Path.Combine(TestFiles.NewFolder(), "sparito.exe");
+        await Assert.ThrowsAnyAsync<IOException>(() => fx.Clam.ScanFileAsync(missing));
+    }
+
+    [Fact]
     public async Task CancelledScan_Throws()
     {
         var dir = TestFiles.NewFolder();

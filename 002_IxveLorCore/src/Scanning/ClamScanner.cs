@@ -105,8 +105,8 @@ public sealed class ClamScanner
         DateTime.UtcNow.Ticks < Interlocked.Read(ref _breakerUntilTicks);
 
     /// <summary>Scansiona un singolo file. Ritorna il nome della minaccia, o null se pulito.</summary>
-    /// <exception cref="IOException">clamd non raggiungibile o interruttore aperto: il chiamante
-    /// ripiega sul motore locale.</exception>
+    /// <exception cref="IOException">clamd non raggiungibile, interruttore aperto o errore di clamd
+    /// sul file: il chiamante ripiega sul motore locale.</exception>
     public async Task<string?> ScanFileAsync(
         string path, CancellationToken ct = default, TimeSpan? timeout = null)
     {
@@ -132,11 +132,15 @@ public sealed class ClamScanner
             RecordTimeout();
             throw;
         }
-        // Only a completed exchange reaches here, so a clamd reply of any content counts as a
-        // success for the breaker.
-        ResetBreaker();
         var clean = response.TrimEnd('\n', '\r', ' ', '\0');
-        // Any reply not ending in FOUND, error text included, is reported as clean (null).
+        // Una risposta d'errore per il file (accesso negato, limiti) non è un verdetto: il
+        // chiamante ripiega sul motore locale, e l'interruttore resta com'è.
+        if (clean.EndsWith("ERROR", StringComparison.Ordinal))
+            throw new IOException("clamd non ha analizzato il file: " + clean);
+        // Only a completed exchange with a verdict reaches here, so it counts as a success for the
+        // breaker.
+        ResetBreaker();
+        // Any other reply not ending in FOUND is reported as clean (null).
         if (!clean.EndsWith("FOUND", StringComparison.Ordinal)) return null;
         // "path: NomeVirus FOUND" → "NomeVirus"
         var body = clean[..^"FOUND".Length].TrimEnd();
