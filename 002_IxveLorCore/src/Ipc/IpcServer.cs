@@ -47,9 +47,11 @@ namespace IxveLor.Core.Ipc
             var security = new PipeSecurity();
             var authenticatedUsers = new System.Security.Principal.SecurityIdentifier(
                 System.Security.Principal.WellKnownSidType.AuthenticatedUserSid, null);
+            // Gli utenti si collegano soltanto: nessuna nuova istanza della pipe, che un processo
+            // qualunque potrebbe altrimenti aprire al posto del servizio.
             security.AddAccessRule(new PipeAccessRule(
                 authenticatedUsers,
-                PipeAccessRights.ReadWrite | PipeAccessRights.CreateNewInstance |
+                PipeAccessRights.ReadWrite |
                 PipeAccessRights.ReadExtendedAttributes | PipeAccessRights.WriteExtendedAttributes |
                 PipeAccessRights.ReadAttributes | PipeAccessRights.WriteAttributes |
                 PipeAccessRights.ReadPermissions,
