@@ -246,23 +246,34 @@ public sealed class QuarantineManager
 
     /// <summary>Crea la cartella e la riserva a SYSTEM e agli amministratori, senza
     /// ereditare altre regole: gli utenti senza privilegi non possono accedervi.
-    /// Se le regole sono già protette non viene toccata.</summary>
+    /// Se è già protetta, di proprietà e con regole soltanto loro, non viene toccata.</summary>
     public static string EnsureSecured()
     {
         var di = Directory.CreateDirectory(Dir);
         try
         {
-            var sec = di.GetAccessControl(System.Security.AccessControl.AccessControlSections.Access);
-            // Any folder already protected is trusted as-is; its rules are not checked against
-            // SYSTEM/Administrators.
-            if (sec.AreAccessRulesProtected) return Dir;
-            // Inherited rules are dropped rather than copied, so only the two rules added below
-            // remain.
+            var sec = di.GetAccessControl(System.Security.AccessControl.AccessControlSections.Access
+                                          | System.Security.AccessControl.AccessControlSections.Owner);
+            var trusted = new[] { System.Security.Principal.WellKnownSidType.LocalSystemSid,
+                                  System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid }
+                .Select(sid => new System.Security.Principal.SecurityIdentifier(sid, null)).ToArray();
+            // A protected folder is trusted as-is only when its owner and every rule are SYSTEM or
+            // Administrators: one pre-created by a user is secured again.
+            if (sec.AreAccessRulesProtected
+                && trusted.Contains(sec.GetOwner(typeof(System.Security.Principal.SecurityIdentifier)))
+                && sec.GetAccessRules(true, true, typeof(System.Security.Principal.SecurityIdentifier))
+                    .Cast<System.Security.AccessControl.AuthorizationRule>().All(r => trusted.Contains(r.IdentityReference)))
+                return Dir;
+            // Inherited and existing explicit rules are dropped, and the Administrators take
+            // ownership, so only the two rules added below remain.
             sec.SetAccessRuleProtection(isProtected: true, preserveInheritance: false);
-            foreach (var sid in new[] { System.Security.Principal.WellKnownSidType.LocalSystemSid,
-                                        System.Security.Principal.WellKnownSidType.BuiltinAdministratorsSid })
+            foreach (System.Security.AccessControl.AuthorizationRule rule in
+                     sec.GetAccessRules(true, false, typeof(System.Security.Principal.SecurityIdentifier)))
+                sec.PurgeAccessRules(rule.IdentityReference);
+            sec.SetOwner(trusted[1]);
+            foreach (var sid in trusted)
                 sec.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
-                    new System.Security.Principal.SecurityIdentifier(sid, null),
+                    sid,
                     System.Security.AccessControl.FileSystemRights.FullControl,
                     System.Security.AccessControl.InheritanceFlags.ContainerInherit
                         | System.Security.AccessControl.InheritanceFlags.ObjectInherit,
