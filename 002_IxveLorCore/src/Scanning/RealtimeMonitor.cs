@@ -61,8 +61,8 @@ public sealed class RealtimeMonitor : IDisposable
     /// <summary>Protezione attiva: file salvati/modificati nelle cartelle sorvegliate.</summary>
     public void Start(IEnumerable<string>? paths = null)
     {
-        // Enabled stays false when no folder could be watched, so a later Start may create a
-        // second consumer over the same queue.
+        // Enabled stays false when no folder could be watched; the consumer is then cancelled, so a
+        // later Start never leaves a second one over the same queue.
         if (Enabled) return;
 
         _cts = new CancellationTokenSource();
@@ -89,6 +89,7 @@ public sealed class RealtimeMonitor : IDisposable
             catch { /* cartella non osservabile: si passa alle altre */ }
         }
         Enabled = _watchers.Count > 0;
+        if (!Enabled) _cts.Cancel();
     }
 
     public void Stop()
