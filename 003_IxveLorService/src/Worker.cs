@@ -31,7 +31,7 @@ public sealed class Worker : BackgroundService
     private readonly List<AgentEvent> _pendingEvents = [];
     // Storico recente degli eventi: la finestra dell'app lo interroga a richiesta via IPC, perciò
     // non deve dipendere dalla telemetria verso il pannello che si azzera a ogni heartbeat.
-    private readonly List<AgentEvent> _recentEvents = [];
+    private readonly List<EventItem> _recentEvents = [];
     // Rilevamenti in attesa di decisione dell'utente, indicizzati per percorso.
     private readonly Dictionary<string, DetectionItem> _pending = new(StringComparer.OrdinalIgnoreCase);
     private readonly QuarantineManager _quarantine = new();
@@ -205,8 +205,11 @@ public sealed class Worker : BackgroundService
             Detections = PendingList()
         };
 
-        var resp = await panel.HeartbeatAsync(cfg.Uuid, cfg.GetSecret(), req, ct);
-        if (resp == null) { _log.LogWarning("Heartbeat senza risposta"); return; }
+        HeartbeatResponse? resp;
+        // Se l'heartbeat non arriva al pannello, gli eventi tornano in coda per il prossimo.
+        try { resp = await panel.HeartbeatAsync(cfg.Uuid, cfg.GetSecret(), req, ct); }
+        catch { lock (_lock) _pendingEvents.InsertRange(0, req.Events); throw; }
+        if (resp == null) { lock (_lock) _pendingEvents.InsertRange(0, req.Events); _log.LogWarning("Heartbeat senza risposta"); return; }
 
         if (resp.License is { } lic)
         {
@@ -278,7 +281,7 @@ public sealed class Worker : BackgroundService
         if (id == "") throw new InvalidOperationException("Id mancante");
         var r = _quarantine.Restore(id);
         if (!r.Ok) throw new InvalidOperationException(r.Message);
-        Volatile.Write(ref _threats, Math.Max(0, Volatile.Read(ref _threats) - 1));
+        lock (_lock) _threats = Math.Max(0, _threats - 1);
         return r.Message;
     }
 
@@ -327,8 +330,8 @@ public sealed class Worker : BackgroundService
                 // Aggiornamento periodico delle firme.
                 if (cfg.IsLicensed && cfg.SignatureAutoUpdate && now - _lastSigUpdate >= SignatureUpdateEvery)
                 {
-                    await _clamd.UpdateDatabaseAsync(ct);
-                    _lastSigUpdate = now;
+                    if (await _clamd.UpdateDatabaseAsync(ct))
+                        _lastSigUpdate = now;
                 }
 
                 // Le scansioni pianificate partono solo trascorso StartupGrace dall'avvio del daemon.
@@ -509,7 +512,7 @@ public sealed class Worker : BackgroundService
             {
                 // Scansione leggera di un singolo file: non sostituisce la scansione completa né la
                 // data di ultima verifica, che riguardano l'intero sistema.
-                Interlocked.Add(ref _threats, r.ThreatsFound);
+                lock (_lock) _threats += r.ThreatsFound;
                 _lastScanResult = $"{target}: " + FormatResult(r);
             }
             else
@@ -646,7 +649,7 @@ public sealed class Worker : BackgroundService
             case "quarantine_restore":
             {
                 var r = _quarantine.Restore(req.Args?.GetValueOrDefault("id") ?? "");
-                if (r.Ok) Volatile.Write(ref _threats, Math.Max(0, Volatile.Read(ref _threats) - 1));
+                if (r.Ok) lock (_lock) _threats = Math.Max(0, _threats - 1);
                 return new IpcResponse { Ok = r.Ok, Message = r.Message, Quarantine = _quarantine.List() };
             }
             case "quarantine_delete":
@@ -714,7 +717,7 @@ public sealed class Worker : BackgroundService
             case "events_list":
                 lock (_lock)
                     return new IpcResponse { Ok = true, Events = _recentEvents.AsEnumerable().Reverse()
-                        .Take(80).Select(e => new EventItem { Type = e.Type, Severity = e.Severity, Message = e.Message, Path = e.Path, At = Now() }).ToList() };
+                        .Take(80).ToList() };
             default:
                 return new IpcResponse { Ok = false, Message = "Azione sconosciuta" };
         }
@@ -829,7 +832,7 @@ public sealed class Worker : BackgroundService
     {
         foreach (var e in events)
         {
-            _recentEvents.Add(e);
+            _recentEvents.Add(new EventItem { Type = e.Type, Severity = e.Severity, Message = e.Message, Path = e.Path, At = Now() });
             if (e.Severity == "critical") { _threatSeq++; _lastThreatMsg = e.Message; }
             // Ogni sospetto resta richiamabile: la UI lo interroga quando l'utente decide.
             if (e.Type == "threat_suspected" && !string.IsNullOrEmpty(e.Path))
