@@ -14,4 +14,4 @@ if not cfg.get("PanelUrl"):
     os.makedirs(os.path.dirname(path), exist_ok=True)
     json.dump(cfg, open(path, "w"), indent=2)
 PY
-dotnet 003_IxveLorService/bin/Debug/net10.0/IxveLor.Service.dll
+dotnet IxveLor.Service/bin/Debug/net10.0/IxveLor.Service.dll
