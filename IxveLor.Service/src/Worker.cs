@@ -614,17 +614,17 @@ public sealed class Worker : BackgroundService
     {
         switch (req.Action)
         {
-            case "get_status":
+            case IpcActions.GetStatus:
                 return new IpcResponse { Ok = true, Status = BuildStatus() };
-            case "activate":
+            case IpcActions.Activate:
                 return await ActivateAsync(req.Args?.GetValueOrDefault("key") ?? "");
-            case "scan_quick":
-            case "scan_full":
+            case IpcActions.ScanQuick:
+            case IpcActions.ScanFull:
                 if (ScanRefusal() is { } refusal)
                     return new IpcResponse { Ok = false, Message = refusal };
-                _ = Task.Run(() => RunScanAsync(req.Action == "scan_quick", CancellationToken.None, interactive: true));
+                _ = Task.Run(() => RunScanAsync(req.Action == IpcActions.ScanQuick, CancellationToken.None, interactive: true));
                 return new IpcResponse { Ok = true, Message = "Scansione avviata" };
-            case "scan_path":
+            case IpcActions.ScanPath:
                 // I percorsi arrivano separati da a capo: non da virgole, che sono un carattere
                 // legittimo nei nomi dei file.
                 if (ScanRefusal() is { } pathRefusal)
@@ -633,37 +633,37 @@ public sealed class Worker : BackgroundService
                     .Split('\n', StringSplitOptions.RemoveEmptyEntries);
                 _ = Task.Run(() => RunScanPathAsync(paths, CancellationToken.None));
                 return new IpcResponse { Ok = true, Message = "Scansione avviata" };
-            case "toggle_rtp":
+            case IpcActions.ToggleRtp:
                 var en = req.Args?.GetValueOrDefault("enabled") == "1";
                 var msg = ToggleRtp(en);
                 return new IpcResponse { Ok = true, Message = msg, Status = BuildStatus() };
-            case "update_signatures":
+            case IpcActions.UpdateSigs:
                 if (!AgentConfig.Load().IsLicensed)
                     return new IpcResponse { Ok = false, Message = LicenseOffMessage };
                 _ = Task.Run(() => _clamd.UpdateDatabaseAsync(CancellationToken.None));
                 return new IpcResponse { Ok = true, Message = "Aggiornamento firme avviato" };
-            case "stop_scan":
+            case IpcActions.StopScan:
                 return new IpcResponse { Ok = true, Message = StopScan(), Status = BuildStatus() };
-            case "quarantine_list":
+            case IpcActions.QuarantineList:
                 return new IpcResponse { Ok = true, Quarantine = _quarantine.List() };
-            case "quarantine_restore":
+            case IpcActions.QuarantineRestore:
             {
                 var r = _quarantine.Restore(req.Args?.GetValueOrDefault("id") ?? "");
                 if (r.Ok) lock (_lock) _threats = Math.Max(0, _threats - 1);
                 return new IpcResponse { Ok = r.Ok, Message = r.Message, Quarantine = _quarantine.List() };
             }
-            case "quarantine_delete":
+            case IpcActions.QuarantineDelete:
                 _quarantine.Delete(req.Args?.GetValueOrDefault("id") ?? "");
                 return new IpcResponse { Ok = true, Message = "Eliminato definitivamente", Quarantine = _quarantine.List() };
-            case "whitelist_list":
+            case IpcActions.WhitelistList:
                 return new IpcResponse { Ok = true, Whitelist = _whitelist.All() };
-            case "whitelist_add":
+            case IpcActions.WhitelistAdd:
                 _whitelist.Add(req.Args?.GetValueOrDefault("path") ?? "");
                 return new IpcResponse { Ok = true, Message = "Aggiunto alla whitelist", Whitelist = _whitelist.All() };
-            case "whitelist_remove":
+            case IpcActions.WhitelistRemove:
                 _whitelist.Remove(req.Args?.GetValueOrDefault("path") ?? "");
                 return new IpcResponse { Ok = true, Message = "Rimosso dalla whitelist", Whitelist = _whitelist.All() };
-            case "update_settings":
+            case IpcActions.UpdateSettings:
             {
                 var cfg = AgentConfig.Load();
                 var a = req.Args ?? new Dictionary<string, string>();
@@ -684,11 +684,11 @@ public sealed class Worker : BackgroundService
                 cfg.Save();
                 return new IpcResponse { Ok = true, Message = "Impostazioni salvate", Status = BuildStatus() };
             }
-            case "detections_list":
+            case IpcActions.DetectionsList:
                 lock (_lock)
                     return new IpcResponse { Ok = true, Detections = _pending.Values
                         .OrderByDescending(d => d.Date).ToList() };
-            case "detection_quarantine":
+            case IpcActions.DetectionQuarantine:
             {
                 var path = req.Args?.GetValueOrDefault("path") ?? "";
                 DetectionItem? item;
@@ -706,7 +706,7 @@ public sealed class Worker : BackgroundService
                     return new IpcResponse { Ok = false, Message = "Quarantena non riuscita: " + ex.Message, Detections = PendingList() };
                 }
             }
-            case "detection_ignore":
+            case IpcActions.DetectionIgnore:
             {
                 var path = req.Args?.GetValueOrDefault("path") ?? "";
                 _whitelist.Add(path);
@@ -714,7 +714,7 @@ public sealed class Worker : BackgroundService
                 return new IpcResponse { Ok = true, Message = "Contrassegnato come sicuro e aggiunto alla whitelist",
                     Detections = PendingList() };
             }
-            case "events_list":
+            case IpcActions.EventsList:
                 lock (_lock)
                     return new IpcResponse { Ok = true, Events = _recentEvents.AsEnumerable().Reverse()
                         .Take(80).ToList() };
