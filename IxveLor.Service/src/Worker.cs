@@ -71,8 +71,7 @@ public sealed class Worker : BackgroundService
     public Worker(ILogger<Worker> log)
     {
         _log = log;
-        var rules = Path.Combine(AppContext.BaseDirectory, "rules");
-        _yara = new YaraScanner(rules);
+        _yara = new YaraScanner(Path.Combine(AppContext.BaseDirectory, "rules"));
         // Un unico engine condiviso tra scansioni, real-time e richieste immediate: così la cache
         // vale per tutti i percorsi di analisi.
         _engine = new ScanEngine(_clam, _yara, _quarantine, _whitelist, new ScanCache());
@@ -471,9 +470,7 @@ public sealed class Worker : BackgroundService
         if (!AgentConfig.Load().IsLicensed)
             return LicenseOffMessage;
 
-        var engineReady = await EngineReadyAsync(ct);
-
-        if (!engineReady)
+        if (!await EngineReadyAsync(ct))
         {
             _lastScanResult = "Scansione non avviata: motore firme non pronto" + (_clamError == null ? "" : " (" + _clamError + ")");
             _log.LogWarning("{Msg}", _lastScanResult);
@@ -634,9 +631,8 @@ public sealed class Worker : BackgroundService
                 _ = Task.Run(() => RunScanPathAsync(paths, CancellationToken.None));
                 return new IpcResponse { Ok = true, Message = "Scansione avviata" };
             case IpcActions.ToggleRtp:
-                var en = req.Args?.GetValueOrDefault("enabled") == "1";
-                var msg = ToggleRtp(en);
-                return new IpcResponse { Ok = true, Message = msg, Status = BuildStatus() };
+                return new IpcResponse { Ok = true, Message = ToggleRtp(req.Args?.GetValueOrDefault("enabled") == "1"),
+                    Status = BuildStatus() };
             case IpcActions.UpdateSigs:
                 if (!AgentConfig.Load().IsLicensed)
                     return new IpcResponse { Ok = false, Message = LicenseOffMessage };
