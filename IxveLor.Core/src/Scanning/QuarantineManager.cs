@@ -34,17 +34,17 @@ public sealed class QuarantineManager
         {
             try
             {
-                var d = JsonSerializer.Deserialize<Dictionary<string, System.Text.Json.JsonElement>>(File.ReadAllText(meta));
+                var d = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(meta));
                 if (d is null) continue;
                 items.Add(new Ipc.QuarantineItem
                 {
-                    Id = d.GetValueOrDefault("id").GetString()!
+                    Id = d.GetValueOrDefault("id").GetString()
                          ?? Path.GetFileNameWithoutExtension(meta),
-                    Path = d.GetValueOrDefault("original_path").GetString()!
+                    Path = d.GetValueOrDefault("original_path").GetString()
                            ?? string.Empty,
-                    Threat = d.GetValueOrDefault("threat").GetString()!
+                    Threat = d.GetValueOrDefault("threat").GetString()
                              ?? string.Empty,
-                    Date = d.GetValueOrDefault("quarantined_at").GetString()!
+                    Date = d.GetValueOrDefault("quarantined_at").GetString()
                            ?? string.Empty,
                     Sha256 = d.TryGetValue("sha256", out var sha) ? sha.GetString() : null,
                     Size = d.TryGetValue("size", out var sz) && sz.TryGetInt64(out var n) ? n : 0,
@@ -157,7 +157,7 @@ public sealed class QuarantineManager
         string origin;
         try
         {
-            var d = JsonSerializer.Deserialize<Dictionary<string, System.Text.Json.JsonElement>>(File.ReadAllText(metaFile));
+            var d = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(metaFile));
             origin = d?["original_path"].GetString() ?? "";
             if (origin == "") return new(false, "Metadati incompleti: percorso originale mancante.");
         }
@@ -229,7 +229,7 @@ public sealed class QuarantineManager
         {
             try
             {
-                var d = JsonSerializer.Deserialize<Dictionary<string, System.Text.Json.JsonElement>>(File.ReadAllText(meta));
+                var d = JsonSerializer.Deserialize<Dictionary<string, JsonElement>>(File.ReadAllText(meta));
                 var raw = d?.GetValueOrDefault("quarantined_at").GetString();
                 // Entries without a parseable date are never purged.
                 if (raw != null
